@@ -1,0 +1,31 @@
+using System;
+using System.Collections.Generic;
+
+namespace BrareDex.Core.Contracts;
+
+/// <summary>
+/// Positional record: equality compares Id, Type, Version, Target and Source by value, so two
+/// packages match only when every field, including the nested SourceV1, matches.
+/// </summary>
+public sealed record PackageV1(string Id, string Type, string Version, string Target, SourceV1 Source);
+public sealed record SourceV1(string OfflinePath, string OnlineUrl);
+public sealed record JsonWebKeySet(IReadOnlyList<PublicJwk> Keys);
+public sealed record PublicJwk(string Kty, string Crv, string X, string Y, string Kid, string Use, string Alg);
+/// <summary>
+/// Holds timestamps as DateTimeOffset, so IssuedUtc and ExpiresUtc keep their offset; record
+/// equality compares NotesUrls by reference, not by its entries.
+/// </summary>
+public sealed record EditionLatest(
+    string Product,
+    string Edition,
+    string Version,
+    bool Mandatory,
+    string MinInstallerVersion,
+    bool Rollback,
+    string ManifestUrl,
+    string ManifestSha256,
+    long ManifestSize,
+    IReadOnlyDictionary<string, string> NotesUrls,
+    string InstallId,
+    DateTimeOffset IssuedUtc,
+    DateTimeOffset ExpiresUtc);

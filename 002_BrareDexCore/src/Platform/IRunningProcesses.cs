@@ -1,0 +1,10 @@
+namespace BrareDex.Core.Platform;
+
+/// <summary>Processes whose image is under a folder - so a locked DLL is named before anything is written.</summary>
+public interface IRunningProcesses
+{
+    /// <summary>
+    /// Run before writing, so a locked file's owner can be named first.
+    /// </summary>
+    IReadOnlyList<RunningProcess> FindUnder(string folder);
+}
