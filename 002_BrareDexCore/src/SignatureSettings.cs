@@ -1,4 +1,7 @@
 using System.Buffers.Binary;
+using System.Formats.Asn1;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 
 namespace BrareDex.Core;
 
@@ -26,6 +29,31 @@ public static partial class SignatureSettings
             return TryRead(stream);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
+    }
+
+    /// <summary>
+    /// The settings JSON held by the signer attribute <see cref="Oid"/> of the PE's PKCS#7 signature
+    /// (signed or unsigned), as the attribute's string value; <c>null</c> for anything else, never a throw.
+    /// </summary>
+    public static string? TryRead(Stream exe)
+    {
+        ArgumentNullException.ThrowIfNull(exe);
+        try
+        {
+            if (Table(exe) is not { } pkcs7) return null;
+            var cms = new SignedCms();
+            cms.Decode(pkcs7);
+            var value = cms.SignerInfos.Cast<SignerInfo>()
+                .SelectMany(s => s.SignedAttributes.Cast<CryptographicAttributeObject>().Concat(s.UnsignedAttributes.Cast<CryptographicAttributeObject>()))
+                .Where(a => a.Oid.Value == Oid)
+                .SelectMany(a => a.Values.Cast<AsnEncodedData>())
+                .FirstOrDefault();
+            return value is null ? null : new AsnReader(value.RawData, AsnEncodingRules.DER).ReadCharacterString(UniversalTagNumber.UTF8String);
+        }
+        catch (Exception e) when (e is CryptographicException or AsnContentException or IOException or NotSupportedException)
+        {
+            return null;
+        }
     }
 
     /// <summary>The PKCS#7 bytes of the first certificate table entry of a PE stream; else <c>null</c>.</summary>

@@ -46,3 +46,12 @@ public static class DetectKinds
     public const string File = "file";
     public const string Registry = "registry";
 }
+
+/// <summary>The <c>--channel</c> vocabulary.</summary>
+public static class Channels
+{
+    public const string Stable = "stable";
+    public const string Beta = "beta";
+
+    public static bool IsValid(string? channel) => channel is Stable or Beta;
+}

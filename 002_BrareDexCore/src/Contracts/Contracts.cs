@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.Json;
 
 namespace BrareDex.Core.Contracts;
 
@@ -29,3 +30,31 @@ public sealed record EditionLatest(
     string InstallId,
     DateTimeOffset IssuedUtc,
     DateTimeOffset ExpiresUtc);
+
+/// <summary>
+/// The one JSON shape of every contract file and answer: web defaults (camelCase names,
+/// case-insensitive read).
+/// </summary>
+public static class ContractJson
+{
+    public static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
+
+    /// <summary>The same, indented, for the files a person may open.</summary>
+    public static readonly JsonSerializerOptions Indented = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+}
+
+/// <summary>
+/// A manifest text by language (<c>{"en": "…", "it": "…"}</c>); English is the fallback.
+/// </summary>
+public sealed class LocalizedLabel : Dictionary<string, string>
+{
+    public LocalizedLabel() : base(StringComparer.OrdinalIgnoreCase)
+    {
+    }
+
+    public string? En => For("en");
+
+    /// <summary>The text in <paramref name="language"/>, else the English one; null when neither is there.</summary>
+    public string? For(string? language) =>
+        language is not null && TryGetValue(language, out var text) ? text : TryGetValue("en", out text) ? text : null;
+}

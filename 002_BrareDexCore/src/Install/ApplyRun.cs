@@ -85,7 +85,7 @@ internal sealed class ApplyRun
         // Preserved paths are left out, so the user's copy stays in the install folder and never
         // passes through the backup.
         oldFiles = plan.Packages
-            .Where(p => (p.Change is PackageChange.Update or PackageChange.Repair) && p.Installed is not null)
+            .Where(p => (p.Change is PackageChange.Changed or PackageChange.Repair) && p.Installed is not null)
             .SelectMany(p => p.Installed!.Files)
             .Concat(plan.Removed.SelectMany(p => p.Files))
             .Concat(plan.AdoptsV1 ? installed.LegacyFiles : Array.Empty<string>())

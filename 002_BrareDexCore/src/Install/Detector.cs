@@ -54,8 +54,8 @@ public sealed class Detector
                 FileName: "cmd.exe",
                 Arguments: "/c " + placeholders.Expand(rule.Command),
                 WorkingDirectory: null,
-                RequireElevation: false,
-                CaptureOutput: true,
+                Elevate: false,
+                WaitForExit: true,
                 Timeout: CommandTimeout), ct).ConfigureAwait(false);
             // A timeout is logged and falls through to not present instead of failing detection.
             if (outcome.Kind == ProcessResultKind.TimedOut)

@@ -249,7 +249,7 @@ public sealed class InstallTransaction
         IReadOnlyList<RunningProcess> running = host.Running.FindUnder(installDir);
         // Every process found is listed, but only the first one's name becomes the Subject.
         if (running.Count > 0)
-            throw new InstallerException(InstallerError.TargetProductRunning,
+            throw new InstallerException(InstallerError.ProductRunning,
                 "Still running from " + installDir + ": " + string.Join(", ", running.Select(delegate(RunningProcess r) { return r.Name + " (" + r.Id + ")"; })) + ".", null) {
                     Subject = running[0].Name };
     }
@@ -329,12 +329,12 @@ public sealed class InstallTransaction
             Product = m.Product, ProductId = m.ProductCode, ProductName = m.ProductName, Edition = m.Edition, Version = m.Version,
             InstallId = request.InstallId, InstallerVersion = InstallerInfo.Version, InstallDir = request.Layout.InstallDir,
             DisplayName = m.Install.DisplayName, UninstallKey = m.Install.UninstallKey, Publisher = m.Publisher,
-            Packages = packages, Shortcuts = new InstalledShortcut[0] };
-        s.Steps = m.StepsOrEmpty.Count > 0 ? m.StepsOrEmpty : null;
-        // The first install time carries over from the previous record; only the update time moves
-        // on each run.
-        s.InstalledUtc = installed?.InstalledUtc ?? now;
-        s.UpdatedUtc = now;
+            Packages = packages, Shortcuts = new InstalledShortcut[0],
+            Steps = m.StepsOrEmpty.Count > 0 ? m.StepsOrEmpty : null,
+            // The first install time carries over from the previous record; only the update time moves
+            // on each run.
+            InstalledUtc = installed?.InstalledUtc ?? now,
+            UpdatedUtc = now };
         return s;
     }
 

@@ -30,7 +30,7 @@ internal sealed class StepRunner
     {
         var what = action.Description ?? action.Path;
         // Detected → nothing to do.
-        if (await detector.IsPresentAsync(action.Detect, placeholders).ConfigureAwait(false))
+        if (await detector.IsPresentAsync(action.Detect, placeholders, CancellationToken.None).ConfigureAwait(false))
         {
             _log.Info($"Action {what}: present — skipped.");
             return false;
@@ -91,7 +91,7 @@ internal sealed class StepRunner
             // such as "msiexec.exe" gets none.
             var result = await _host.Processes.RunAsync(
                 new ProcessRequest(file, args, Path.IsPathRooted(file) ? Path.GetDirectoryName(file) : null,
-                    Elevate: elevate, Wait: wait)).ConfigureAwait(false);
+                    Elevate: elevate, WaitForExit: wait, Timeout: null), CancellationToken.None).ConfigureAwait(false);
             switch (result.Kind)
             {
                 // A process started without waiting has no exit code, so it is treated as success
@@ -113,7 +113,7 @@ internal sealed class StepRunner
                     _log.Warn(what + ": the administrator prompt was cancelled.");
                     // Each accepted retry starts the whole command again; the loop runs as long as
                     // the user keeps choosing to retry.
-                    if (await _host.Prompts.RetryAfterElevationCancelledAsync(what).ConfigureAwait(false))
+                    if (await _host.Prompts.RetryAfterElevationCancelledAsync(what, CancellationToken.None).ConfigureAwait(false))
                         continue;
                     throw new InstallerException(InstallerError.ElevationCancelled,
                         what + ": administrator rights were needed and refused.") { Subject = what };
@@ -154,7 +154,7 @@ public sealed record StepPaths(string InstallDir, string SetupDir)
         // An unparsable file reference is a manifest error rather than a missing file.
         var reference = ManifestRulesV3.StepFile(step.File)
             ?? throw new InstallerException(InstallerError.ManifestInvalid, $"step {step.Type}: file '{step.File}'.");
-        return Path.Combine(reference.FromInstall ? InstallDir : SetupDir, reference.Name);
+        return Path.Combine(reference.Tree ? InstallDir : SetupDir, reference.Path);
     }
 }
 
@@ -234,7 +234,7 @@ public sealed partial class StepsV3
         {
             // Install-directory files already exist on disk, so only setup-directory files need
             // their package. Several files in the same package add it once.
-            if (ManifestRulesV3.StepFile(step.File) is { FromInstall: false, Name: { } componentFile })
+            if (ManifestRulesV3.StepFile(step.File) is { Tree: false, Path: { } componentFile })
                 names.Add(ManifestRulesV3.SetupPackageOf(componentFile));
         }
         return names;
@@ -271,6 +271,18 @@ public sealed partial class StepsV3
                 throw new InstallerException(InstallerError.ManifestInvalid, $"step type '{step.Type}'.");
         }
     }
+
+    /// <summary>
+    /// Whether a step's work is already there: a run step by its <c>detect</c>, a COM server by its
+    /// registration, a Windows feature by its state (unknown counts as absent).
+    /// </summary>
+    private bool IsPresent(ManifestStep step, StepPaths paths) => step.Type switch
+    {
+        StepTypes.Run => step.Detect is { } d && Detect(d, paths),
+        StepTypes.RegisterCom => _probe.IsComRegistered(paths.FileOf(step), step.Bits ?? 32),
+        StepTypes.WindowsFeature => step.Feature is { } f && _probe.IsWindowsFeatureEnabled(f) == true,
+        _ => false,
+    };
 
     private bool Detect(DetectSpecV3 d, StepPaths paths) => d.Kind switch
     {

@@ -75,3 +75,175 @@ public static class InstallCatalog
         return found;
     }
 }
+
+/// <summary>
+/// Removes an installation: exactly what its state owns (files, Uninstall.exe, install.json, the
+/// <c>.installer</c> folder, its shortcuts, its uninstall entry), then the folders left empty up to the
+/// install folder. What the install does not own stays. Settings and data go only when asked; a
+/// shared data folder that another installation of the product still has is handed over to it.
+/// A known folder itself is never deleted.
+/// </summary>
+public sealed class Uninstaller
+{
+    private readonly InstallerHost host;
+
+    public Uninstaller(InstallerHost host) => this.host = host;
+
+    public Task<UninstallResult> RunAsync(InstallLayout layout, UninstallOptions options, CancellationToken ct,
+        IProgress<InstallStep>? progress = null)
+    {
+        ArgumentNullException.ThrowIfNull(layout);
+        ArgumentNullException.ThrowIfNull(options);
+        return Task.Run(() =>
+        {
+            // An interrupted apply is undone first, so the state read below describes what is on disk.
+            InstallTransaction.RecoverInterrupted(layout, host);
+            var state = InstallStateStore.Read(layout.StateFile)
+                ?? throw new InstallerException(InstallerError.NotInstalled, $"No install state in {layout.InstallDir}.");
+            EnsureNotRunning(layout.InstallDir);
+            ct.ThrowIfCancellationRequested();
+            var warnings = new List<string>();
+            progress?.Report(new InstallStep(InstallPhase.Removing, state.Version, 0, 10));
+            RemoveInstall(layout, state, warnings);
+            var handedOver = options.RemoveSettingsAndData
+                ? RemoveData(layout, options.SharedDataFolders, state.Publisher ?? PublisherOf(layout), state.Product, progress, warnings)
+                : [];
+            progress?.Report(new InstallStep(InstallPhase.Done, state.Version, 100, 100));
+            host.Log.Info($"Uninstalled {state.Product} {state.Version} from {layout.InstallDir}; {warnings.Count} warning(s).");
+            return new UninstallResult(state.Version, handedOver, warnings);
+        }, ct);
+    }
+
+    /// <summary>
+    /// Removes what is there before a clean reinstall, the same way as <see cref="RunAsync"/>. Where
+    /// the state can't be read, the folder the manifest's layout names and the manifest's uninstall
+    /// entry go instead.
+    /// </summary>
+    public void PrepareCleanReinstall(ManifestV3 manifest, InstallLayout layout, bool removeSettingsAndData,
+        IReadOnlyList<string>? sharedDataFolders, IProgress<InstallStep>? progress)
+    {
+        ArgumentNullException.ThrowIfNull(manifest);
+        ArgumentNullException.ThrowIfNull(layout);
+        var warnings = new List<string>();
+        EnsureNotRunning(layout.InstallDir);
+        progress?.Report(new InstallStep(InstallPhase.Removing, manifest.Version, 0, 0));
+        InstallState? state;
+        try
+        {
+            InstallTransaction.RecoverInterrupted(layout, host);
+            state = InstallStateStore.Read(layout.StateFile);
+        }
+        catch (Exception ex) when (ex is InstallerException or IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            var broken = InstallLayout.For(manifest, host.Folders).InstallDir;
+            host.Log.Warn($"The install state in {layout.InstallDir} can't be read ({ex.Message}) — removing {broken} as a whole.");
+            DeleteFolder(broken, warnings);
+            host.Uninstall.Remove(manifest.Install.UninstallKey);
+            state = null;
+        }
+        if (state is not null)
+        {
+            RemoveInstall(layout, state, warnings);
+        }
+        if (removeSettingsAndData)
+        {
+            RemoveData(layout, sharedDataFolders, manifest.Publisher, manifest.Product, progress, warnings);
+        }
+    }
+
+    private void RemoveInstall(InstallLayout layout, InstallState state, List<string> warnings)
+    {
+        var files = state.AllFiles().ToArray();
+        foreach (var rel in files)
+        {
+            DeleteFile(Path.Combine(layout.InstallDir, rel), warnings);
+        }
+        DeleteFile(layout.UninstallExe, warnings);
+        DeleteFile(layout.InstallInfoFile, warnings);
+        DeleteFolder(layout.InstallerDir, warnings);
+        foreach (var shortcut in ApplyRun.ResolveShortcuts(state.Shortcuts, host.Folders))
+        {
+            DeleteFile(shortcut, warnings);
+        }
+        if (state.UninstallKey is not null)
+        {
+            host.Uninstall.Remove(state.UninstallKey);
+        }
+        ApplyRun.RemoveEmptyFolders(layout.InstallDir, files, removeRoot: true);
+    }
+
+    /// <summary>The layout's settings and data folders and the shared ones; returns what was handed over.</summary>
+    private List<string> RemoveData(InstallLayout layout, IReadOnlyList<string>? shared, string publisher, string product,
+        IProgress<InstallStep>? progress, List<string> warnings)
+    {
+        progress?.Report(new InstallStep(InstallPhase.RemovingData, product, 0, 80));
+        foreach (var dir in new[] { layout.SettingsDir, layout.DataDir }.Where(d => !string.IsNullOrEmpty(d)))
+        {
+            DeleteFolder(dir, warnings);
+        }
+        var handedOver = new List<string>();
+        var names = (shared ?? []).Where(EmbeddedSettings.IsFolderName).ToArray();
+        var heir = names.Length == 0 ? null : SharedDataHandover.Heir(host.Folders, publisher, product, layout.InstallDir, host.Log);
+        foreach (var name in names)
+        {
+            var folder = Path.Combine(host.Folders.LocalAppData, name);
+            if (heir is not null)
+            {
+                handedOver.Add($"{name} → {heir.Layout.InstallDir}");
+                host.Log.Info($"{folder} stays: {heir.Layout.InstallDir} still uses it.");
+                continue;
+            }
+            DeleteFolder(folder, warnings);
+        }
+        return handedOver;
+    }
+
+    private void EnsureNotRunning(string installDir)
+    {
+        var running = host.Running.FindUnder(installDir);
+        if (running.Count > 0)
+            throw new InstallerException(InstallerError.ProductRunning,
+                $"Still running from {installDir}: {string.Join(", ", running.Select(r => $"{r.Name} ({r.Id})"))}.")
+                { Subject = running[0].Name };
+    }
+
+    private static string PublisherOf(InstallLayout layout) =>
+        Path.GetFileName(Path.GetDirectoryName(layout.InstallDir.TrimEnd(Path.DirectorySeparatorChar))) ?? string.Empty;
+
+    private void DeleteFile(string path, List<string> warnings)
+    {
+        try
+        {
+            if (File.Exists(path)) File.Delete(path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            warnings.Add($"{path} not removed: {ex.Message}");
+            host.Log.Warn(warnings[^1]);
+        }
+    }
+
+    private void DeleteFolder(string path, List<string> warnings)
+    {
+        var full = Path.GetFullPath(path);
+        // A known folder, or one that holds a known folder, is never deleted.
+        if (new[] { host.Folders.LocalAppData, host.Folders.RoamingAppData, host.Folders.StartMenuPrograms, host.Folders.Desktop }
+            .Select(k => Path.TrimEndingDirectorySeparator(Path.GetFullPath(k)))
+            .Any(k => string.Equals(k, Path.TrimEndingDirectorySeparator(full), StringComparison.OrdinalIgnoreCase)
+                      || k.StartsWith(Path.TrimEndingDirectorySeparator(full) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+        {
+            warnings.Add($"{full} is a known folder — not removed.");
+            host.Log.Warn(warnings[^1]);
+            return;
+        }
+        try
+        {
+            if (Directory.Exists(full)) Directory.Delete(full, recursive: true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            warnings.Add($"{full} not removed: {ex.Message}");
+            host.Log.Warn(warnings[^1]);
+        }
+    }
+}

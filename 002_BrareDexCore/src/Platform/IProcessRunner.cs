@@ -1,9 +1,37 @@
 namespace BrareDex.Core.Platform;
 
+public enum ProcessResultKind
+{
+    Exited,
+    /// <summary>
+    /// Started without waiting for it to exit, so no exit code is available.
+    /// </summary>
+    Launched,
+    /// <summary>
+    /// Declining the UAC prompt lands here, never as an exception.
+    /// </summary>
+    ElevationCancelled,
+    NotStarted,
+    TimedOut,
+}
+
+public enum RegistryHive
+{
+    LocalMachine,
+    CurrentUser,
+}
+
 /// <summary>Launches a process. The boundary exists only for elevated launches.</summary>
+/// <remarks>
+/// Runs an executable - no shell, no command line, no environment inherited from PowerShell or cmd. Elevated when
+/// asked; declining the UAC prompt comes back as ElevationCancelled (the cancellable operation), never an exception.
+/// </remarks>
 public interface IProcessRunner
 {
     /// <summary>Launches the process and (when <see cref="ProcessRequest.WaitForExit"/>) waits for it.</summary>
+    /// <remarks>
+    /// Cancelling the token ends the wait; see TimedOut for a run that never finished.
+    /// </remarks>
     Task<ProcessResult> RunAsync(ProcessRequest request, CancellationToken ct);
 }
 

@@ -8,3 +8,6 @@ public interface IRunningProcesses
     /// </summary>
     IReadOnlyList<RunningProcess> FindUnder(string folder);
 }
+
+/// <summary>A running process and the image it was started from.</summary>
+public sealed record RunningProcess(int Id, string Name, string Path);

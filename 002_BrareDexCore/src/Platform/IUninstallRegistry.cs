@@ -9,3 +9,14 @@ public interface IUninstallRegistry
     UninstallEntry? Read(string key);
     void Remove(string key);
 }
+
+/// <summary>One entry of the per-user uninstall list (Apps &amp; features), under its key.</summary>
+public sealed record UninstallEntry(
+    string Key,
+    string DisplayName,
+    string DisplayVersion,
+    string Publisher,
+    string InstallLocation,
+    string DisplayIcon,
+    string UninstallString,
+    long EstimatedSizeKb);

@@ -110,7 +110,7 @@ public sealed class UpdateChecker
         {
             verified = await _resolver.ResolveAsync(state.Product, edition, installId, state.Version, ct).ConfigureAwait(false);
         }
-        catch (InstallerException e) when (e.Error is InstallerError.Offline or InstallerError.Stale)
+        catch (InstallerException e) when (e.Error is InstallerError.ServerUnreachable or InstallerError.LatestExpired)
         {
             // A transient fetch failure is NOT a check: don't burn the 24 h window, don't flag an
             // error — the next check simply retries.
