@@ -281,7 +281,7 @@ public partial class App : Application
         // Except when a reboot is pending: the window must stay open until
         // the user acknowledges the reboot instead of a silent deadline.
         if (result.Outcome == FlowOutcome.UpToDate
-            || (result.Outcome == FlowOutcome.Applied && result.Install?.RebootRequired != true))
+            || (result.Outcome == FlowOutcome.Installed && result.Install?.RebootRequired != true))
         {
             services?.Log.Info($"Update finished ({result.Outcome} {result.Version}): the window closes in {AutoCloseAfter.TotalSeconds:0} s.");
             // Shutdown must run on the UI thread, so the delay continuation posts it through the

@@ -34,4 +34,8 @@ public enum InstallerError
     /// </summary>
     Cancelled,
     UnsafeFolder,
+    /// <summary>
+    /// The command line names something that is not there, such as a folder with no installation.
+    /// </summary>
+    BadArgument,
 }

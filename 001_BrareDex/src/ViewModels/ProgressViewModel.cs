@@ -203,17 +203,11 @@ public sealed class ProgressViewModel : Observable
             OverallPercent = 100;
             CanClose = true;
 
-            var restart = result.Restart;
+            // A step that exited 1641 or 3010 asked for a restart; nothing else records one.
+            var restart = result.Install is { RebootRequired: true } ? result.Install : null;
             FinishedMessage = restart is null
-                ? T["Progress_Finished"]
-                : restart.Required ? T["Result_RestartRequired"] : T["Result_RestartRecommended"];
-            if (restart is not null && restart.IsUnsupported)
-            {
-                FinishedMessage += Environment.NewLine + T["Result_RestartUnsupported"];
-                // The restart cannot be carried out here, so the pending flag is cleared; a
-                // failure to clear it is ignored because the message is already shown.
-                try { result.InstallStore?.ClearPendingRestart(result.StatePath); } catch { /* nothing is lost */ }
-            }
+                ? result.Detail ?? T["Progress_Finished"]
+                : T["Result_RestartRequired"];
         }
         catch (OperationCanceledException)
         {
@@ -233,7 +227,7 @@ public sealed class ProgressViewModel : Observable
             CanClose = true;
             // Retry is only offered for a missing network; any other failure leaves close as the
             // only way out.
-            CanRetry = ex is InstallerException ie && ie.Code == ErrorCode.NetworkUnavailable;
+            CanRetry = ex is InstallerException ie && ie.Error == InstallerError.ServerUnreachable;
         }
     }
 
