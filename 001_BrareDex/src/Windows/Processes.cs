@@ -154,6 +154,7 @@ public sealed class SingleInstance
     private readonly Mutex? mutex;
     private readonly EventWaitHandle signal;
     private readonly RegisteredWaitHandle? wait;
+    private bool released;
 
     private SingleInstance(string name, Action onSecondStart)
     {
@@ -178,6 +179,8 @@ public sealed class SingleInstance
     /// <summary>Lets the next start be first; called on the thread that acquired it.</summary>
     public void Release()
     {
+        if (released) return;   // a relaunch lets go before the exit does
+        released = true;
         wait?.Unregister(null);
         if (mutex is not null)
         {
