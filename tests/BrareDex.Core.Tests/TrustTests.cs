@@ -59,7 +59,7 @@ public sealed class TrustTests : IDisposable
     [Fact]
     public void TheVerifierRefusesWhatItCannotTrust()
     {
-        using var stranger = new JwsSigner("downloads-prod-2026-1");
+        using var stranger = new JwsSigner();   // the same kid, another key
         var sig = box.Signer.SignDetached(ManifestBytes, "ixveren-manifest+json");
         var latest = Verifier().VerifyEditionLatest(Latest(box.Signer), Request, Now);
         var invalid = Manifest with { Install = Manifest.Install with { RootFolder = "..\\Windows" } };
