@@ -45,7 +45,7 @@ public sealed class InstallTransaction
         InstallState installed = request.Installed;
         bool fresh = installed == null;
         if (!fresh)
-            EnsureNotRunning(layout.InstallDir);
+            EnsureNotRunning(host, layout.InstallDir);
 
         // --- Freeze the plan --------------------------------------------------------------
         string staging = InstallLayout.StagingDir(host.Folders, m.Product, m.Edition, m.Version);
@@ -243,7 +243,7 @@ public sealed class InstallTransaction
             InstallerError.ActionFailed).ConfigureAwait(false);
     }
 
-    private void EnsureNotRunning(string installDir)
+    internal static void EnsureNotRunning(InstallerHost host, string installDir)
     {
         // The install folder is never modified while anything runs from it.
         IReadOnlyList<RunningProcess> running = host.Running.FindUnder(installDir);

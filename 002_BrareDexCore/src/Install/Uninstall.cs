@@ -100,7 +100,7 @@ public sealed class Uninstaller
             InstallTransaction.RecoverInterrupted(layout, host);
             var state = InstallStateStore.Read(layout.StateFile)
                 ?? throw new InstallerException(InstallerError.NotInstalled, $"No install state in {layout.InstallDir}.");
-            EnsureNotRunning(layout.InstallDir);
+            InstallTransaction.EnsureNotRunning(host, layout.InstallDir);
             ct.ThrowIfCancellationRequested();
             var warnings = new List<string>();
             progress?.Report(new InstallStep(InstallPhase.Removing, state.Version, 0, 10));
@@ -125,7 +125,7 @@ public sealed class Uninstaller
         ArgumentNullException.ThrowIfNull(manifest);
         ArgumentNullException.ThrowIfNull(layout);
         var warnings = new List<string>();
-        EnsureNotRunning(layout.InstallDir);
+        InstallTransaction.EnsureNotRunning(host, layout.InstallDir);
         progress?.Report(new InstallStep(InstallPhase.Removing, manifest.Version, 0, 0));
         InstallState? state;
         try
@@ -196,15 +196,6 @@ public sealed class Uninstaller
             DeleteFolder(folder, warnings);
         }
         return handedOver;
-    }
-
-    private void EnsureNotRunning(string installDir)
-    {
-        var running = host.Running.FindUnder(installDir);
-        if (running.Count > 0)
-            throw new InstallerException(InstallerError.ProductRunning,
-                $"Still running from {installDir}: {string.Join(", ", running.Select(r => $"{r.Name} ({r.Id})"))}.")
-                { Subject = running[0].Name };
     }
 
     private static string PublisherOf(InstallLayout layout) =>
