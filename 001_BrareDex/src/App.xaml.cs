@@ -276,7 +276,7 @@ public partial class App : Application
     private void FinishedUpdate(FlowResult result)
     {
         Finished(result);
-        // Applied (or already up to date): nobody is waiting for this window;
+        // Installed (or already up to date): nobody is waiting for this window;
         // close it after a short pause so the final state can be seen.
         // Except when a reboot is pending: the window must stay open until
         // the user acknowledges the reboot instead of a silent deadline.
@@ -318,6 +318,8 @@ public partial class App : Application
             return;
         }
 
+        // The dialog is the first window: closing it must not end the app before Shell() opens.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
         // null means cancelled and ends without change; true also deletes settings and data.
         bool? removeAll = RemoveDialog.Ask(
             owner: null,

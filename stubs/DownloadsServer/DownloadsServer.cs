@@ -1,4 +1,5 @@
-// Stand-in for the product's downloads server (DESIGN.md's protocol), bound to 127.0.0.1 only.
+// Stand-in for the product's downloads server (see the README), answering only at
+// http://127.0.0.1:<port>/.
 // It serves a releases folder laid out as <product>/<edition>/<version>/manifest.json plus the
 // package files, under /files/; an edition folder may hold latest.json ({"version", "rollback"})
 // to name the version it offers. Every answer is computed from the folder and the request.

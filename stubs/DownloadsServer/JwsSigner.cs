@@ -1,5 +1,5 @@
 // Stand-in for the downloads server's signing: makes its own P-256 key and signs ES256 JWS
-// (DESIGN.md's general serialization). The tests sign with this same code.
+// (the general JSON serialization; see the README). The tests sign with this same code.
 using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;

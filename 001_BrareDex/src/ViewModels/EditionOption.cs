@@ -40,8 +40,8 @@ public sealed class EditionOption(string edition, string title, string hint) : O
     public InstallLayout? Layout { get; set; }
     public InstallState? State { get; set; }
     /// <summary>
-    /// A new id is made per option instance; it stays the same only for as long as this object
-    /// lives.
+    /// The installation's id from its install.json or state; a new one for an edition not yet
+    /// installed.
     /// </summary>
     public string InstallId { get; set; } = Guid.NewGuid().ToString("D");
     public InstallerException? Failure { get; set; }

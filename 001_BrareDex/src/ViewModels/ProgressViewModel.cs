@@ -229,6 +229,11 @@ public sealed class ProgressViewModel : Observable
             // only way out.
             CanRetry = ex is InstallerException ie && ie.Error == InstallerError.ServerUnreachable;
         }
+        finally
+        {
+            // The job has ended: requery once so Close and Retry show their new state (see OnStep).
+            CommandManager.InvalidateRequerySuggested();
+        }
     }
 
     private void OnStep(InstallStep s)

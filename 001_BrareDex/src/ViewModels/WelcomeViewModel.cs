@@ -75,6 +75,10 @@ public sealed class WelcomeViewModel : Observable
     private async Task LoadAsync()
     {
         var found = InstallCatalog.Find(services.Folders, services.Settings.CompanyName, product, services.Log);
+        // An interrupted apply is brought back first, as the silent update does, and the states are
+        // read again after it.
+        if (found.Count(f => InstallTransaction.RecoverInterrupted(f.Layout, services.Host)) > 0)
+            found = InstallCatalog.Find(services.Folders, services.Settings.CompanyName, product, services.Log);
         foreach (var option in Editions)
         {
             var check = new CheckItem(T.Format("Welcome_Check", option.Title));

@@ -12,7 +12,7 @@ public sealed class InstallerSettings
     public const string DefaultProduct = "BrareDex";
     public const string DefaultCompanyName = "Ellenex";
     /// <summary>The downloads server's stand-in on this machine; a release's settings name the real one.</summary>
-    public const string DefaultBaseUrl = "http://localhost:5080/";
+    public const string DefaultBaseUrl = "http://127.0.0.1:5080/";
 
     public InstallerSettings()
     {
