@@ -115,6 +115,13 @@ public sealed class InstallTests : IDisposable
         _ = box.InstallAsync(hanging, V2Source(hanging));
         await stepStarted.Task;
         Assert.Equal("v2", Read("app.exe"));
+        // The first restore dies once the backup is back (the state file can't be written), before the journal goes.
+        var stateFile = box.Layout(V1).StateFile;
+        File.Delete(stateFile);
+        Directory.CreateDirectory(stateFile);
+        Assert.Throws<UnauthorizedAccessException>(() => InstallTransaction.RecoverInterrupted(box.Layout(V1), box.Host));
+        Assert.Equal("v1", Read("app.exe"));
+        Directory.Delete(stateFile);
 
         Assert.True(InstallTransaction.RecoverInterrupted(box.Layout(V1), box.Host));
 
@@ -299,6 +306,10 @@ public sealed class InstallTests : IDisposable
         var plan = DeltaPlanner.Plan(V1, state);
         Assert.True(plan.AdoptsV1);
         Assert.All(plan.Packages, p => Assert.Equal(PackageChange.Changed, p.Change));
+
+        var classic = Path.Combine(box.Dir("local/BrareDex"), "Demo.json");
+        File.WriteAllText(classic, $$"""{"productId":"DemoCode","version":"0.9","installDir":{{JsonSerializer.Serialize(layout.InstallDir)}}}""");
+        Assert.Equal(layout.InstallDir, InstallStateStore.Read(classic, "Demo")!.InstallDir);
 
         File.WriteAllText(layout.StateFile, """{"schema":1}""");
         Assert.Equal(InstallerError.InstallFailed, Assert.Throws<InstallerException>(() => InstallStateStore.Read(layout.StateFile)).Error);

@@ -239,7 +239,7 @@ internal sealed class ApplyRun
     }
 
     /// <summary>
-    /// What startup and rollback both do: the new files that are still staged are dropped, the backup moves
+    /// What startup and rollback both do: the new files that were moved in go back to staging, the backup moves
     /// back over the install folder, install.json and the state file are replaced AFTER the backup is back
     /// (the old state must not be able to point at the new version), the uninstall entry and the shortcuts
     /// the old state did not own go, and the journal file is removed last. All idempotent — the recovery
@@ -256,10 +256,13 @@ internal sealed class ApplyRun
             var dest = Path.Combine(layout.InstallDir, file.Rel);
             // If the staged copy is gone and the destination exists, this run moved the file in.
             // If the staged copy is still there, the move never happened, and the destination
-            // holds the old file or nothing, so it is left for the backup step.
+            // holds the old file or nothing, so it is left for the backup step. The file goes back
+            // to staging rather than away, so a restore that runs again after a crash finds it
+            // staged and leaves the old file that the backup step put back.
             if (!File.Exists(file.Staged) && File.Exists(dest)) // already moved in
             {
-                File.Delete(dest);
+                Directory.CreateDirectory(Path.GetDirectoryName(file.Staged)!);
+                File.Move(dest, file.Staged);
             }
         }
         var copies = Path.Combine(journal.BackupDir, JournalCopies);

@@ -62,9 +62,10 @@ internal sealed class StepRunner
             args = "/i \"" + file + "\" " + (args.Length == 0 ? "/qn /norestart" : args);
         }
         // An explicit list replaces the defaults entirely; an empty list counts as none given.
-        // Defaults are chosen from the expanded file, so "setup.msi" yields [0, 1641, 3010].
+        // Defaults follow the MSI test above, so "setup.msi" and a typed msi of any name yield
+        // [0, 1641, 3010].
         var success = action.SuccessExitCodes is { Count: > 0 } given
-            ? given.ToArray() : DefaultSuccessCodes(file);
+            ? given.ToArray() : DefaultSuccessCodes(msi ? ".msi" : file);
         return await RunElevatableAsync(
             what, msi ? "msiexec.exe" : file, args,
             action.Elevate == true, action.WaitForExit != false, success,

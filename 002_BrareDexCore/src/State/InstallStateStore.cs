@@ -82,8 +82,8 @@ public static class InstallStateStore
         // reported as unrecognised.
         if (v1 is null || string.IsNullOrEmpty(v1.ProductId) || string.IsNullOrEmpty(v1.Version))
             throw new InstallerException(InstallerError.InstallFailed, $"state {path}: neither v2 nor a v1 record.");
-        // The install root is taken as the state file's grandparent directory.
-        var installDir = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(path)))!;
+        // The install root is the one the record names, else the state file's grandparent directory.
+        var installDir = v1.InstallDir ?? Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(path)))!;
         // Shortcut targets are unknown in v1, so they are recorded as empty strings.
         return new InstallState
         {
