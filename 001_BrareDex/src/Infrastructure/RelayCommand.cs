@@ -49,8 +49,8 @@ public sealed class RelayCommand<T> : ICommand
     /// A null parameter is passed on as default(T), but a parameter of another type throws
     /// InvalidCastException here and in Execute.
     /// </summary>
-    public bool CanExecute(object? parameter) => this._canExecute?.Invoke((T)parameter!) ?? true;
-    public void Execute(object? parameter) => this._execute((T)parameter!);
+    public bool CanExecute(object? parameter) => this._canExecute?.Invoke(parameter is null ? default! : (T)parameter) ?? true;
+    public void Execute(object? parameter) => this._execute(parameter is null ? default! : (T)parameter);
     public event EventHandler? CanExecuteChanged
     {
         add => CommandManager.RequerySuggested += value;

@@ -162,15 +162,15 @@ public sealed class ProgressViewModel : Observable
     private async Task RunAsync()
     {
         CanCancel = true;
+        ShowCancel = true;
+        CanGoBack = back is not null;
         CanClose = false;
         CanRetry = false;
         Error = string.Empty;
         FinishedMessage = string.Empty;
         Stage = T["Progress_Preparing"];
-        // The backing fields are written directly here, so no change notification fires; the bars
-        // keep their old values until the next step reports.
-        filePercent = 0;
-        overallPercent = 0;
+        FilePercent = 0;
+        OverallPercent = 0;
         Steps.Clear();
         current = null;
         IsIndeterminate = false;
@@ -231,7 +231,9 @@ public sealed class ProgressViewModel : Observable
         }
         finally
         {
-            // The job has ended: requery once so Close and Retry show their new state (see OnStep).
+            // The job has ended: the long-step timer and bar stop, and one requery lets Close and
+            // Retry show their new state (see OnStep).
+            SetLongStep(false);
             CommandManager.InvalidateRequerySuggested();
         }
     }
@@ -240,12 +242,14 @@ public sealed class ProgressViewModel : Observable
     {
         // Once the machine changes, cancel is refused, not only hidden: the
         // busy indicator keeps flying under a still enabled button and reads
-        // as "the stop button works" without stopping anything.
+        // as "the stop button works" without stopping anything. Back goes too,
+        // so the change is not left running behind another page.
         // Phase, not label: a sidegrade reuses the install strings.
         if (s.Phase is >= InstallPhase.Applying and <= InstallPhase.RemovingData)
         {
             applyStarted = true;
             CanCancel = false;
+            CanGoBack = false;
             // RelayCommand enablement is only requeried on this nudge, so without it the button
             // would stay clickable after CanCancel turns false.
             CommandManager.InvalidateRequerySuggested();
