@@ -4,7 +4,7 @@ using BrareDex.Core.Platform;
 namespace BrareDex.Core.Update;
 
 /// <summary>
-/// Slice 6 — the consent-then-close-and-retry half of self-update. The product's processes
+/// The consent-then-close-and-retry half of self-update. The product's processes
 /// are never force-closed: this asks them once to save and close, then waits until no process
 /// of the product runs under the install — or gives up, returning false, and the caller
 /// aborts untouched.

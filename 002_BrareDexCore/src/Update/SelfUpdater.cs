@@ -8,7 +8,7 @@ using BrareDex.Core.Platform;
 namespace BrareDex.Core.Update;
 
 /// <summary>
-/// Slice 6's self-update: before installing or updating a product, make sure the installer
+/// The self-update: before installing or updating a product, make sure the installer
 /// itself is at least the <c>minInstallerVersion</c> the edition demands. The installer is a
 /// package on the wire — the release carries it as <c>.installer/bin</c>. It is downloaded,
 /// extracted into the versioned <c>installer/self/&lt;version&gt;</c> tree, checked against

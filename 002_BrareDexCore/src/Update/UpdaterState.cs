@@ -42,7 +42,7 @@ public sealed record UpdateOffer(VerifiedRelease Release, InstallPlan Plan, stri
 }
 
 /// <summary>
-/// Slice 6 — the background updater's check half. It asks <see cref="ReleaseResolver"/> for
+/// The background updater's check half. It asks <see cref="ReleaseResolver"/> for
 /// the edition's verified release, compares it with the installed state, rate-limits (once
 /// per <see cref="Interval"/>, remembered in <see cref="UpdaterState"/>), and plans the
 /// delta. It NEVER downloads app files and NEVER prompts — promotion is the caller's job.
