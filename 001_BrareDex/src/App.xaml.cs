@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using BrareDex.Core;
+using BrareDex.Core.Contracts;
 using BrareDex.Core.Install;
 using BrareDex.Core.Platform;
 using BrareDex.Core.State;
@@ -157,7 +158,7 @@ public partial class App : Application
         string company = services.Settings.CompanyName;
         // "release" or no edition uses the plain product name; another edition is appended with
         // its first letter upper-cased, e.g. product "Foo" and edition "beta" give "Foo Beta".
-        string subDir = args.Edition is null or "release"
+        string subDir = args.Edition is null or Editions.Main
             ? args.Product
             : $"{args.Product} {char.ToUpperInvariant(args.Edition[0])}{args.Edition[1..]}";
         return Path.Combine(folders.LocalAppData, "Programs", company, subDir);

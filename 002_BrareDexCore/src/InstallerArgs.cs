@@ -23,8 +23,8 @@ public sealed partial record InstallerArgs(
     public static bool IsValidEdition(string? edition) => edition is not null && EditionKey().IsMatch(edition);
 
     /// <summary>Where a channel's builds go: beta stays beta, anything else is the release edition.</summary>
-    public static string EditionOfChannel(string channel) => channel == "beta" ? "beta"
-                                                           : "release";
+    public static string EditionOfChannel(string channel) => channel == Channels.Beta ? "beta"
+                                                           : Editions.Main;
 
     /// <summary>
     /// Read the command line.

@@ -56,5 +56,5 @@ public sealed class EditionOption(string edition, string title, string hint) : O
     /// <summary>
     /// Only the edition named "release" counts as the main one; the comparison is case sensitive.
     /// </summary>
-    public bool IsMain => Edition == "release";
+    public bool IsMain => Edition == Editions.Main;
 }

@@ -332,11 +332,11 @@ internal sealed class ApplyRun
         ManifestShortcut s, IKnownFolders folders)
     {
         var file = s.Name + ".lnk";
-        if (s.Locations.Contains("startMenu"))
+        if (s.Locations.Contains(ShortcutLocations.StartMenu))
         {
             yield return (s, Path.Combine(folders.StartMenuPrograms, file));
         }
-        if (s.Locations.Contains("desktop"))
+        if (s.Locations.Contains(ShortcutLocations.Desktop))
         {
             yield return (s, Path.Combine(folders.Desktop, file));
         }

@@ -63,7 +63,7 @@ public sealed record InstallState
 
     /// <summary>Edition slug, defaulting to the main "release" edition.</summary>
     [JsonIgnore]
-    public string EditionOrMain => Edition ?? "release";
+    public string EditionOrMain => Edition ?? Editions.Main;
 
     /// <summary>
     /// Owned files are every package's file list followed by LegacyFiles; a v1 record keeps its

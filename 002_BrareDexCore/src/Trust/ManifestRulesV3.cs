@@ -38,8 +38,8 @@ public static partial class ManifestRulesV3
     {
         ArgumentNullException.ThrowIfNull(m);
 
-        if (m.Schema != 3)
-            throw Invalid($"schema {m.Schema}, expected 3");
+        if (m.Schema != ManifestV3.CurrentSchema)
+            throw Invalid($"schema {m.Schema}, expected {ManifestV3.CurrentSchema}");
         if (m.Product == null || !ProductPattern().IsMatch(m.Product)) throw Invalid($"product '{m.Product}'");
         if (m.Edition == null || !EditionPattern().IsMatch(m.Edition)) throw Invalid($"edition '{m.Edition}'");
         if (!ReleaseVersion.TryParse(m.Version, out _)) throw Invalid($"version '{m.Version}'");
@@ -99,7 +99,7 @@ public static partial class ManifestRulesV3
             if (sc == null || string.IsNullOrWhiteSpace(sc.Name)
                 || sc.Name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || sc.Name.Length > 128
                 || SafeRelative(sc.Target) == null || sc.Locations == null || sc.Locations.Count == 0
-                || sc.Locations.Any(l => l is not ("desktop" or "startMenu")))
+                || sc.Locations.Any(l => l is not (ShortcutLocations.Desktop or ShortcutLocations.StartMenu)))
                 throw Invalid($"shortcut '{sc?.Name}'");
         }
     }
@@ -141,10 +141,10 @@ public static partial class ManifestRulesV3
         // The second branch covers single-segment ids that target "." or a safe path; the first
         // segment of that path must not be ".installer".
         return id is not null && IsSegment(id)
-            && !id.StartsWith(".installer", StringComparison.OrdinalIgnoreCase)
+            && !id.StartsWith(InstallLayout.InstallerFolderName, StringComparison.OrdinalIgnoreCase)
             && (target == "."
                 || (target is not null && SafeRelative(target) is not null
-                    && !string.Equals(target.Split('/', '\\')[0], ".installer",
+                    && !string.Equals(target.Split('/', '\\')[0], InstallLayout.InstallerFolderName,
                         StringComparison.OrdinalIgnoreCase)));
     }
 
@@ -163,7 +163,7 @@ public static partial class ManifestRulesV3
         var segments = id.Split('/');
         return (segments.Length == 1 || segments.Length == 2)
             && segments.All(IsSegment)
-            && !string.Equals(segments[0], ".installer", StringComparison.OrdinalIgnoreCase);
+            && !string.Equals(segments[0], InstallLayout.InstallerFolderName, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -233,13 +233,13 @@ public static partial class ManifestRulesV3
     private static void Step(ManifestStep s, string at, HashSet<string> setupIds)
     {
         if (s == null) throw Invalid($"{at}: null");
-        if (s.RunOn is not ("install" or "update" or "both"))
+        if (s.RunOn is not (StepRunOn.Install or StepRunOn.Update or StepRunOn.Both))
             throw Invalid($"{at}.runOn '{s.RunOn}'");
         if (s.Force && s.SkipIfPresent)
             throw Invalid($"{at}: force and skipIfPresent exclude each other");
         switch (s.Type)
         {
-            case "run":
+            case StepTypes.Run:
                 // Tree files need no declared package; a setup file's first segment must name one
                 // declared in this manifest.
                 if (StepFile(s.File) is not ({ } tree, var path))
@@ -253,7 +253,7 @@ public static partial class ManifestRulesV3
                     throw Invalid($"{at}: arguments / successExitCodes too long");
                 if (s.Detect is { } d) Detect(d, $"{at}.detect");
                 break;
-            case "registerCom":
+            case StepTypes.RegisterCom:
                 if (StepFile(s.File) is not { } comFile)
                     throw Invalid($"{at}.file '{s.File}'");
                 // COM registration only takes tree files, never files from setup packages.
@@ -264,7 +264,7 @@ public static partial class ManifestRulesV3
                 // A null bits value is allowed.
                 if (s.Bits is not (null or 32 or 64)) throw Invalid($"{at}.bits {s.Bits}");
                 break;
-            case "windowsFeature":
+            case StepTypes.WindowsFeature:
                 if (s.Feature is null || !FeaturePattern().IsMatch(s.Feature))
                     throw Invalid($"{at}.feature '{s.Feature}'");
                 break;
@@ -278,10 +278,10 @@ public static partial class ManifestRulesV3
         // Any kind other than these three, including null, is refused.
         var ok = d.Kind switch
         {
-            "installedApp" => !string.IsNullOrWhiteSpace(d.Name)
+            DetectKinds.InstalledApp => !string.IsNullOrWhiteSpace(d.Name)
                 && (d.MinVersion is null || DetectSpec.ParseVersion(d.MinVersion) is not null),
-            "file" => !string.IsNullOrWhiteSpace(d.Path),
-            "registry" => d.Key is not null && (d.Key.StartsWith("HKLM\\", StringComparison.OrdinalIgnoreCase)
+            DetectKinds.File => !string.IsNullOrWhiteSpace(d.Path),
+            DetectKinds.Registry => d.Key is not null && (d.Key.StartsWith("HKLM\\", StringComparison.OrdinalIgnoreCase)
                 || d.Key.StartsWith("HKCU\\", StringComparison.OrdinalIgnoreCase)),
             _ => false,
         };
@@ -290,9 +290,9 @@ public static partial class ManifestRulesV3
 
     private static void Blob(string what, string id, long size, string sha256, string format, IReadOnlyList<string> urls)
     {
-        // The size must be from 1 byte to 8 GiB inclusive (8 × 1024³ = 8,589,934,592). This
-        // failure uses its own error code and names the id as its subject.
-        if (size <= 0 || size > 8L * 1024 * 1024 * 1024 || !UpdateVerifier.IsSha256Hex(sha256))
+        // The size must be from 1 byte to MaxPackageSize (8 GiB) inclusive. This failure uses its
+        // own error code and names the id as its subject.
+        if (size <= 0 || size > ManifestRules.MaxPackageSize || !UpdateVerifier.IsSha256Hex(sha256))
             throw new InstallerException(InstallerError.PackageMetadataMissing,
                 $"manifest: {what} has no valid size / SHA-256 (size {size}, sha256 '{sha256}').") { Subject = id };
         if (format != "zip")

@@ -200,7 +200,7 @@ public sealed class UpdateVerifier
     /// comparison is dropped, so a differently cased prefix still counts as non-staging.
     /// </summary>
     IReadOnlyList<JwsKey> NonStaging => nonStaging ??= trusted
-        .Where(k => !k.Kid.StartsWith("downloads-staging-", StringComparison.Ordinal))
+        .Where(k => !k.Kid.StartsWith(ManifestRules.StagingKidPrefix, StringComparison.Ordinal))
         .ToArray();
 
     /// <summary>Hex of exactly 32 bytes – the form <c>latest.manifest_sha256</c> takes.</summary>

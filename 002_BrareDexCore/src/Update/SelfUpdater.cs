@@ -4,6 +4,7 @@ using BrareDex.Core.Install;
 using BrareDex.Core.IO;
 using BrareDex.Core.Net;
 using BrareDex.Core.Platform;
+using BrareDex.Core.Trust;
 
 namespace BrareDex.Core.Update;
 
@@ -36,7 +37,7 @@ public sealed class SelfUpdater
         ArgumentNullException.ThrowIfNull(manifest);
         ArgumentNullException.ThrowIfNull(source);
 
-        ManifestTreePackage package = manifest.Packages.FirstOrDefault(p => p.Id.Equals(".installer/bin", StringComparison.OrdinalIgnoreCase))
+        ManifestTreePackage package = manifest.Packages.FirstOrDefault(p => p.Id.Equals(ManifestRulesV3.InstallerPackageId, StringComparison.OrdinalIgnoreCase))
             ?? throw new InstallerException(InstallerError.InstallerTooOld,
                 $"{manifest.Version} needs installer {manifest.MinInstallerVersion} but carries no '.installer/bin' package.");
 
