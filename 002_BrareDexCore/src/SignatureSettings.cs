@@ -73,10 +73,9 @@ public static partial class SignatureSettings
         if (peOff < 0x40 || peOff > head.Length - 26 || !head.AsSpan(peOff, 4).SequenceEqual("PE\0\0"u8)) return null;
 
         var optAt = peOff + 24;                                // + PE sig + COFF file header
-        // This field is the optional-header magic that tells PE32 apart from PE32+, despite its
-        // name.
-        var is64 = BinaryPrimitives.ReadUInt16LittleEndian(head.AsSpan(optAt));
-        var dirAt = is64 switch
+        // The optional-header magic tells PE32 apart from PE32+.
+        var magic = BinaryPrimitives.ReadUInt16LittleEndian(head.AsSpan(optAt));
+        var dirAt = magic switch
         {
             0x10B => optAt + 96,                               // PE32
             0x20B => optAt + 112,                              // PE32+

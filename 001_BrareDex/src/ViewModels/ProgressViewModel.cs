@@ -204,10 +204,9 @@ public sealed class ProgressViewModel : Observable
             CanClose = true;
 
             // A step that exited 1641 or 3010 asked for a restart; nothing else records one.
-            var restart = result.Install is { RebootRequired: true } ? result.Install : null;
-            FinishedMessage = restart is null
-                ? result.Detail ?? T["Progress_Finished"]
-                : T["Result_RestartRequired"];
+            FinishedMessage = result.Install is { RebootRequired: true }
+                ? T["Result_RestartRequired"]
+                : result.Detail ?? T["Progress_Finished"];
         }
         catch (OperationCanceledException)
         {

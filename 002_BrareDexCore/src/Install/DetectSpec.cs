@@ -81,7 +81,7 @@ public static class DetectSpec
         var hive = parts[0].ToUpperInvariant() switch
         {
             "HKLM" or "HKEY_LOCAL_MACHINE" => (RegistryHive?)RegistryHive.LocalMachine,
-            "HKCU" or "HKEY_CURRENT_USER" => (RegistryHive?)RegistryHive.CurrentUser,
+            "HKCU" or "HKEY_CURRENT_USER" => RegistryHive.CurrentUser,
             _ => null,
         };
         // A hive alone, such as "HKLM" or "HKLM\", has no key path and is rejected.

@@ -66,8 +66,8 @@ public sealed class InstallTransaction
             StepsV3 engine = new StepsV3(host.StepProbe, host.Registry, log);
             StepPaths paths = new StepPaths(layout.InstallDir, Path.Combine(staging, "setup"));
             ManifestStep[] running = engine.Plan(m.StepsOrEmpty, freshSteps, paths)
-                .Where(delegate((ManifestStep, StepDecision) s) { return s.Item2 == StepDecision.Run; })
-                .Select(delegate((ManifestStep, StepDecision) s) { return s.Item1; })
+                .Where(delegate((ManifestStep Step, StepDecision Decision) s) { return s.Decision == StepDecision.Run; })
+                .Select(delegate((ManifestStep Step, StepDecision Decision) s) { return s.Step; })
                 .ToArray();
             // Only setup packages referenced by steps that will actually run are fetched, so
             // skipped steps cost no download or disk space.
@@ -172,11 +172,11 @@ public sealed class InstallTransaction
                     if (progress != null)
                         progress.Report(new InstallStep(InstallPhase.Step, StepsV3.Describe(step),
                                 0, 85 + i * 10d / running.Length, step.Description));
-                    bool reboot2 = await RunStepAsync(engine, step, paths).ConfigureAwait(false);
+                    bool stepReboot = await RunStepAsync(engine, step, paths).ConfigureAwait(false);
                     // reboot is a running OR, so one step asking for a reboot is enough;
                     // RunStepAsync is always called, so no step is skipped once a reboot is
                     // requested.
-                    reboot = reboot || reboot2;
+                    reboot = reboot || stepReboot;
                 }
 
                 // --- state ----------------------------------------------------------------------
@@ -235,11 +235,11 @@ public sealed class InstallTransaction
         string label = StepsV3.Describe(step);
         // Only run and registerCom steps name a file of their own, so only those are checked for
         // it before launching.
-        if ((step.Type == "run" || step.Type == "registerCom") && !File.Exists(paths.FileOf(step)))
+        if ((step.Type == StepTypes.Run || step.Type == StepTypes.RegisterCom) && !File.Exists(paths.FileOf(step)))
             throw new InstallerException(InstallerError.ActionFailed, "Step " + label + ": " + paths.FileOf(step) + " not found.", null) {
                     Subject = label };
-        (string, string, int[]) spec = engine.Command(step, paths);
-        return await runner.RunElevatableAsync(label, spec.Item1, spec.Item2, step.Elevate, true, spec.Item3,
+        (string File, string Args, int[] Success) spec = engine.Command(step, paths);
+        return await runner.RunElevatableAsync(label, spec.File, spec.Args, step.Elevate, true, spec.Success,
             InstallerError.ActionFailed).ConfigureAwait(false);
     }
 
@@ -325,7 +325,7 @@ public sealed class InstallTransaction
         p.Package.Size, p.Package.Format, target, "static", files.Where(delegate(string f) { return !preserved.Contains(f); })
         .ToArray(), never.Count > 0 ? never : null);
 }).ToArray();
-        InstallState s = new InstallState {
+        return new InstallState {
             Product = m.Product, ProductId = m.ProductCode, ProductName = m.ProductName, Edition = m.Edition, Version = m.Version,
             InstallId = request.InstallId, InstallerVersion = InstallerInfo.Version, InstallDir = request.Layout.InstallDir,
             DisplayName = m.Install.DisplayName, UninstallKey = m.Install.UninstallKey, Publisher = m.Publisher,
@@ -335,7 +335,6 @@ public sealed class InstallTransaction
             // on each run.
             InstalledUtc = installed?.InstalledUtc ?? now,
             UpdatedUtc = now };
-        return s;
     }
 
     // --- helpers ------------------------------------------

@@ -191,15 +191,15 @@ public sealed partial class StepsV3
         // time.
         var wanted = step.RunOn switch
         {
-            "install" => freshInstall,
-            "update" => !freshInstall,
+            StepRunOn.Install => freshInstall,
+            StepRunOn.Update => !freshInstall,
             _ => true,
         };
         if (!wanted) return StepDecision.SkipRunOn;
         // Forced, or no skip asked for: run.
         if (step.Force || !step.SkipIfPresent) return StepDecision.Run;
         // A run step without detection runs on a fresh install and is skipped on an update.
-        if (step.Type == "run" && step.Detect is null)
+        if (step.Type == StepTypes.Run && step.Detect is null)
             return freshInstall ? StepDecision.Run : StepDecision.SkipNoDetectOnUpdate;
         return isPresent() ? StepDecision.SkipPresent : StepDecision.Run;
     }
@@ -248,7 +248,7 @@ public sealed partial class StepsV3
         ArgumentNullException.ThrowIfNull(paths);
         switch (step.Type)
         {
-            case "run":
+            case StepTypes.Run:
                 var file = paths.FileOf(step);
                 var args = paths.Expand(step.Arguments ?? string.Empty);
                 var success = step.SuccessExitCodes is { Count: > 0 } given
@@ -258,13 +258,13 @@ public sealed partial class StepsV3
                 return file.EndsWith(".msi", StringComparison.OrdinalIgnoreCase)
                     ? ("msiexec.exe", "/i \"" + file + "\"" + (args.Length == 0 ? " /qn /norestart" : " " + args), success)
                     : (file, args, success);
-            case "registerCom":
+            case StepTypes.RegisterCom:
                 // A missing Bits is treated as 32. A 32-bit DLL on 64-bit Windows needs the 32-bit
                 // regsvr32, which lives in SysWOW64; everything else uses System32.
-                var cabinet = (step.Bits ?? 32) == 32 && _probe.Is64BitOperatingSystem ? "SysWOW64" : "System32";
-                return (Path.Combine(_probe.WindowsDirectory, cabinet, "regsvr32.exe"),
+                var systemFolder = (step.Bits ?? 32) == 32 && _probe.Is64BitOperatingSystem ? "SysWOW64" : "System32";
+                return (Path.Combine(_probe.WindowsDirectory, systemFolder, "regsvr32.exe"),
                     "/s \"" + paths.FileOf(step) + "\"", [0]);
-            case "windowsFeature":
+            case StepTypes.WindowsFeature:
                 // DISM is part of Windows; 3010 = enabled, restart needed.
                 return (Path.Combine(_probe.WindowsDirectory, "System32", "dism.exe"),
                     "/Online /Enable-Feature /FeatureName:" + step.Feature + " /All /NoRestart", [0, 3010]);
@@ -287,11 +287,11 @@ public sealed partial class StepsV3
 
     private bool Detect(DetectSpecV3 d, StepPaths paths) => d.Kind switch
     {
-        "installedApp" => DetectSpec.ParseVersion(d.MinVersion) is var min
+        DetectKinds.InstalledApp => DetectSpec.ParseVersion(d.MinVersion) is var min
             && _probe.InstalledApps().Any(a => a.DisplayName.StartsWith(d.Name, StringComparison.OrdinalIgnoreCase)
                 && (min is null || DetectSpec.ParseVersion(a.DisplayVersion) is { } v && v >= min)),
-        "file" => File.Exists(paths.Expand(d.Path)),
-        "registry" => DetectSpec.ParseRegistry(d.Key + (string.IsNullOrWhiteSpace(d.Value) ? string.Empty : "|" + d.Value)
+        DetectKinds.File => File.Exists(paths.Expand(d.Path)),
+        DetectKinds.Registry => DetectSpec.ParseRegistry(d.Key + (string.IsNullOrWhiteSpace(d.Value) ? string.Empty : "|" + d.Value)
             + (string.IsNullOrWhiteSpace(d.Compare) ? string.Empty : d.Compare.Replace(" ", string.Empty, StringComparison.Ordinal)))
             is { } spec && spec.IsSatisfied(_registry),
         _ => false,
